@@ -1,0 +1,7 @@
+namespace CMImpact.Worldgen;
+
+public enum CraterAge
+{
+    Old,
+    Ancient
+}
