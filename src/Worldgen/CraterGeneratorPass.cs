@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Vintagestory.API.Common;
+using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using CMImpact.Config;
@@ -185,7 +186,7 @@ namespace CMImpact.Worldgen
         {
             double r = rng.NextDouble();
             if (r < cfg.AncientCraterChance) return CraterAge.Ancient;
-            return CraterAge.Fresh;
+            return CraterAge.Old;
         }
 
         private static void ScrubVanillaMeteoricNodes(
