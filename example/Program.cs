@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using CMImpact;
 using Vintagestory.API.Common;
@@ -35,6 +36,23 @@ public static class Program
         StandInServer server = new StandInServer(dataPath, seed, new BlockRegistry(GameBlocks.Select(b => (b.Code, b.Material))));
         server.StartMods(new MeteoricCraterOverhaulModSystem());
         return server;
+    }
+
+    /// <summary>
+    /// The positions of a column's blocks whose code has that path, bottom layer first.
+    /// </summary>
+    public static List<BlockPos> Find(StandInServer server, ChunkColumn column, string path)
+    {
+        List<BlockPos> found = new List<BlockPos>();
+        for (int ci = 0; ci < column.Chunks.Length; ci++)
+        {
+            for (int i = 0; i < column.Chunks[ci].Ids.Length; i++)
+            {
+                if (server.World.Blocks[column.Chunks[ci].Ids[i]].Code.Path != path) continue;
+                found.Add(new BlockPos(column.ChunkX * 32 + i % 32, ci * 32 + i / 1024, column.ChunkZ * 32 + i / 32 % 32, 0));
+            }
+        }
+        return found;
     }
 
     public static void Main(string[] args)
@@ -75,18 +93,8 @@ public static class Program
                 }
 
                 Console.WriteLine($"  moss decor on {blocks.Decors.Keys.Count(d => d.X >> 5 == chunkX && d.Z >> 5 == chunkZ)} block faces");
-                string iron = "";
-                for (pos.Y = 0; pos.Y < server.MapSizeY; pos.Y++)
-                {
-                    for (pos.Z = chunkZ * 32; pos.Z < chunkZ * 32 + 32; pos.Z++)
-                    {
-                        for (pos.X = chunkX * 32; pos.X < chunkX * 32 + 32; pos.X++)
-                        {
-                            if (server.World.Blocks[blocks.GetBlockId(pos)].Code.Path == "meteorite-iron") iron += $" ({pos.X},{pos.Y},{pos.Z})";
-                        }
-                    }
-                }
-                Console.WriteLine("  game:meteorite-iron at" + iron);
+                Console.WriteLine("  game:meteorite-iron at" +
+                    string.Concat(Find(server, column, "meteorite-iron").Select(p => $" ({p.X},{p.Y},{p.Z})")));
             }
         }
     }

@@ -104,7 +104,9 @@ public class StandInServer : ICoreServerAPI, IServerEventAPI, IWorldManagerAPI
         int ironId = IdOf("game:meteorite-iron");
 
         ChunkColumn column = new ChunkColumn(chunkX, chunkZ, MapSizeY / size);
+        BlockAccessor.Columns[(chunkX, chunkZ)] = column;
         MapChunk map = column.Map;
+        BlockPos pos = new BlockPos(0);
         for (int lz = 0; lz < size; lz++)
         {
             for (int lx = 0; lx < size; lx++)
@@ -118,7 +120,7 @@ public class StandInServer : ICoreServerAPI, IServerEventAPI, IWorldManagerAPI
                 for (int y = 0; y <= Math.Max(height, SeaLevel - 1); y++)
                 {
                     int id = y > height ? waterId : y == height ? grassId : y > height - 4 ? soilId : graniteId;
-                    column.Chunks[y / size].Ids[((y % size) * size + lz) * size + lx] = id;
+                    BlockAccessor.SetBlock(id, pos.Set(chunkX * size + lx, y, chunkZ * size + lz));
                 }
             }
         }
@@ -130,10 +132,9 @@ public class StandInServer : ICoreServerAPI, IServerEventAPI, IWorldManagerAPI
             int lz = nodeRng.Next(size);
             int y = map.WorldGenTerrainHeightMap[lz * size + lx] - nodeRng.Next(4, 9);
             column.MeteoriteNode = new BlockPos(chunkX * size + lx, y, chunkZ * size + lz, 0);
-            column.Chunks[y / size].Ids[((y % size) * size + lz) * size + lx] = ironId;
+            BlockAccessor.SetBlock(ironId, column.MeteoriteNode);
         }
 
-        BlockAccessor.Columns[(chunkX, chunkZ)] = column;
         if (!worldgenThreadStarted)
         {
             worldgenThreadStarted = true;
