@@ -378,7 +378,7 @@ namespace CMImpact.Worldgen
         }
 
         /// <summary>
-        /// Seals any liquid within the rim with suevite (air if suevite is
+        /// Seals any liquid between bowl and rim with suevite (air if suevite is
         /// unavailable), then walks the bowl columns top-down and clears any
         /// liquid left there to air.
         /// </summary>
@@ -403,8 +403,8 @@ namespace CMImpact.Worldgen
 
             BlockPos pos = new BlockPos(0);
 
-            // Pass A: everything within the rim. Liquid between the scrub
-            // floor and ceiling becomes the seal block.
+            // Pass A: everything within the rim but outside the bowl. Liquid
+            // between the scrub floor and ceiling becomes the seal block.
             int sealRadius = radius + cfg.RimWidth + 1;
             for (int dz = -sealRadius; dz <= sealRadius; dz++)
             {
@@ -417,7 +417,7 @@ namespace CMImpact.Worldgen
                     if (lx < 0 || lx >= chunkSize) continue;
 
                     double dist = Math.Sqrt(dx * dx + dz * dz);
-                    if (dist > sealRadius) continue;
+                    if (dist > sealRadius || dist <= radius) continue;
 
                     int worldX = worldCenterX + dx;
                     int worldZ = worldCenterZ + dz;
@@ -433,7 +433,8 @@ namespace CMImpact.Worldgen
             }
 
             // Pass B: bowl columns (dist <= radius). Walk top-down from just
-            // above the column's surface and clear remaining liquid to air.
+            // above the column's surface (or the centre's, where that is higher)
+            // and clear remaining liquid to air.
             for (int dz = -radius; dz <= radius; dz++)
             {
                 int lz = centerLz + dz;
@@ -451,7 +452,7 @@ namespace CMImpact.Worldgen
                     int colTerrainY = terrain[lz * chunkSize + lx];
 
                     int scanCeilingY = Math.Min(worldHeight - 2,
-                        colTerrainY + cfg.RimHeight + 2);
+                        Math.Max(colTerrainY, centerTerrainY) + cfg.RimHeight + 2);
                     for (int y = scanCeilingY; y >= scrubFloorY; y--)
                     {
                         pos.Set(worldX, y, worldZ);
