@@ -94,8 +94,7 @@ namespace CMImpact.Worldgen
             if (rng.NextDouble() > cfg.ImpactChancePerChunkColumn) return;
 
             int maxRadius = Math.Max(cfg.MinCraterRadius, cfg.MaxCraterRadius);
-            int buffer    = cfg.EdgeBuffer;
-            int localMin  = buffer;
+            int localMin  = cfg.EdgeBuffer;
             int localMax  = chunkSize - cfg.EdgeBuffer - 1;
             if (localMin > localMax)
             {
@@ -142,20 +141,19 @@ namespace CMImpact.Worldgen
             {
                 int craterDepth = Math.Max(2, (int)Math.Round(radius * cfg.DepthFactor * cfg.OldCraterDepthFactor));
 
-                int worldCenterY = terrainY;
-                int floorY = GameMath.Clamp(worldCenterY - craterDepth, 2, worldHeight - 4);
+                int floorY = GameMath.Clamp(terrainY - craterDepth, 2, worldHeight - 4);
 
                 CarveCrater(
                     blockAccessor, request, cfg, rng,
                     worldCenterX, worldCenterZ,
-                    centerLx, centerLz, worldCenterY, floorY,
+                    centerLx, centerLz, terrainY, floorY,
                     radius, centerTopRockId, worldHeight);
 
                 int outerRadius = radius + cfg.RimWidth + 2;
                 SealAndScrubWater(
                     blockAccessor, request, cfg,
                     worldCenterX, worldCenterZ,
-                    centerLx, centerLz, worldCenterY, floorY,
+                    centerLx, centerLz, terrainY, floorY,
                     radius, outerRadius, worldHeight);
 
                 PlaceSueviteBoulders(
@@ -668,8 +666,8 @@ namespace CMImpact.Worldgen
         private static int CreateChunkSeed(long worldSeed, int chunkX, int chunkZ)
         {
             long mixed = worldSeed
-                ^ ((long)chunkX * 341873128712L)
-                ^ ((long)chunkZ * 132897987541L)
+                ^ (chunkX * 341873128712L)
+                ^ (chunkZ * 132897987541L)
                 ^ 6491889125509145020L;
 
             return (int)(mixed & int.MaxValue);
