@@ -520,11 +520,11 @@ namespace CMImpact.Worldgen
                         int blx = lx + dxx;
                         int blz = lz + dzz;
                         if (blx < 0 || blx >= chunkSize || blz < 0 || blz >= chunkSize) continue;
-                        int colTerrain2 = terrain[blz * chunkSize + blx];
+                        int cellTerrainY = terrain[blz * chunkSize + blx];
 
                         for (int dy = 1; dy <= boulderHeight; dy++)
                         {
-                            int y = colTerrain2 + dy;
+                            int y = cellTerrainY + dy;
                             if (y >= worldHeight - 1) break;
 
                             pos.Set(
